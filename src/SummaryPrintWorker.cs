@@ -279,7 +279,7 @@ namespace RpSummaryPrintWorker
             }
             finally
             {
-                if (epxConfig != null)
+                if (epxConfig != null && Marshal.IsComObject(epxConfig))
                 {
                     // Releases every reference count on the config COM object, not just one.
                     while (Marshal.ReleaseComObject(epxConfig) > 0)
@@ -3663,7 +3663,7 @@ namespace RpSummaryPrintWorker
 
         private void ReleaseComObj(object comObject)
         {
-            if (comObject != null)
+            if (comObject != null && Marshal.IsComObject(comObject))
             {
                 while (Marshal.ReleaseComObject(comObject) > 0)
                 {
