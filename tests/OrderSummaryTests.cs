@@ -21,7 +21,7 @@ namespace RpSummaryPrintWorker.Tests
 
                 IRow[] pages = site.Products(1001, "OrderSummary4");
                 Assert.Equal(2, pages.Length);
-                Assert.Equal("4x6 Lustre Prints", site.Text(pages[0], "ProductId3"));
+                Assert.Single(site.Rows("TextLine", "productid = " + pages[0].Id + " AND value = '4x6 Lustre Prints'"));
             }
         }
 
