@@ -118,13 +118,18 @@ namespace RpSummaryPrintWorker.Tests
         {
             using (TestSite site = new TestSite())
             {
-                Assert.False(site.Run(1001, null));
-                Assert.Contains("SummaryPrintWorker passed a null task name", site.Log.ToString());
                 Assert.False(site.Run(1001, "Bogus"));
                 Assert.Contains("does not recognize task name: \"Bogus\"", site.Log.ToString());
 
                 SummaryPrintWorker worker = new SummaryPrintWorker();
                 worker.WorkerWrapperCallback = new HostCallback();
+                worker.InitComponent("");
+                bool workingAsync;
+                bool success;
+                int reason;
+                worker.DoTask(1001, null, out workingAsync, out success, out reason);
+                Assert.False(success);
+                Assert.Contains("SummaryPrintWorker passed a null task name", site.Log.ToString());
                 worker.NotifyTaskInfo(1001, "OrderSummary", "info");
                 worker.QuitTask(1001, "OrderSummary", true);
                 worker.ChangeOrderPriority(1001, 2);

@@ -6,7 +6,6 @@ using System.Security;
 using System.Threading;
 using Kodak.RetailPlatform.BusinessObjects;
 using RpSummaryPrintHost;
-using RpSummaryPrintWorker;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -50,17 +49,10 @@ namespace RpSummaryPrintWorker.Tests
             File.WriteAllText(Path.Combine(Base, "Config", "Test.xml"), "<Settings>" + string.Concat(mSettings) + "</Settings>");
         }
 
-        // the worker as the host joins it
+        // the worker as the example host joins it
         public bool Run(int orderId, string taskName)
         {
-            SummaryPrintWorker worker = new SummaryPrintWorker();
-            worker.WorkerWrapperCallback = new HostCallback();
-            worker.InitComponent("");
-            bool workingAsync;
-            bool success;
-            int reason;
-            worker.DoTask(orderId, taskName, out workingAsync, out success, out reason);
-            return success;
+            return Program.Main(new string[] { orderId.ToString(), taskName }) == 0;
         }
 
         public IRow[] Rows(string table, string filter)
