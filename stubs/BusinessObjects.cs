@@ -223,15 +223,11 @@ namespace Kodak.RetailPlatform.BusinessObjects
     {
         public object GetPreviewChain()
         {
-            foreach (DataRow input in Factory.Table("ProductInput").Select("", "productinputid"))
-            {
-                if (input.RowState != DataRowState.Deleted && input["productid"].Equals(Data["productid"]))
-                {
-                    DataRow image = Factory.Table("Image").Rows.Find(input["imageid"]);
-                    return new IMXRESSELECTOPERATIONCTRLLib.ImxPreviewChain(PathAccessor.Qualify((string)image["filename"]));
-                }
-            }
-            throw new InvalidOperationException("Product " + Id + " has no input image");
+            IRow[] inputs = ((IRowCollection)GetChild("ProductInputCollection")).FindRows("", "productinputid");
+            if (inputs.Length == 0)
+                throw new InvalidOperationException("Product " + Id + " has no input image");
+            IRow image = (IRow)inputs[0].GetChild("Image");
+            return new IMXRESSELECTOPERATIONCTRLLib.ImxPreviewChain(PathAccessor.Qualify((string)image["filename"]));
         }
     }
 

@@ -74,10 +74,10 @@ namespace RpSummaryPrintWorker.Tests
 
         public void Change(string table, string filter, string field, object value)
         {
-            BOFactory store = new BOFactory();
-            foreach (IRow row in ((IRowCollectionBase)store.GetBO(table + "Collection")).FindRows(filter))
+            IRowCollectionBase rows = (IRowCollectionBase)new BOFactory().GetBO(table + "Collection");
+            foreach (IRow row in rows.FindRows(filter))
                 row[field] = value;
-            ((IRowCollectionBase)store.GetBO(table + "Collection")).Update();
+            rows.Update();
         }
 
         public void Dispose()
