@@ -1320,9 +1320,9 @@ namespace RpSummaryPrintWorker
                     // (it is possible that printing the Order Summary is targeted at more than one destination, but any given system should just choose one)
 
                     CandidateDestination candidate = null;
-                    // The list is keyed by preference. Two enabled destinations with the same
-                    // preference make Add throw, which the catch below turns into a null result.
-                    SortedList<int, CandidateDestination> candidateList = new SortedList<int, CandidateDestination>(propDestRows.Length);
+                    // The list is keyed by preference, then by row order, so that two enabled
+                    // destinations with the same preference are both kept.
+                    SortedList<Tuple<int, int>, CandidateDestination> candidateList = new SortedList<Tuple<int, int>, CandidateDestination>(propDestRows.Length);
                     for (int i = 0; i < propDestRows.Length; i++)
                     {
                         if (candidate == null)
@@ -1333,7 +1333,7 @@ namespace RpSummaryPrintWorker
                         candidate.Init(propDestRows[i], productDestinationProps, preferencePropertyName, propDestFilter, Log);
                         if (candidate.Enabled)
                         {
-                            candidateList.Add(candidate.PreferredOrder, candidate);
+                            candidateList.Add(Tuple.Create(candidate.PreferredOrder, i), candidate);
                             candidate = null;
                         }
                     }
@@ -3285,6 +3285,7 @@ namespace RpSummaryPrintWorker
             List<PricingLineItem> pLine = new List<PricingLineItem>();
             List<PricingLineItem> filteredPLine = new List<PricingLineItem>();
             StringBuilder allQRAppend = new StringBuilder();
+            StringBuilder earlierBarcodes = new StringBuilder();
             ArrayList QRBarcodes = new ArrayList();
 
             pLine = GetLineItems(_pricingCalc, _OrderAccessor, productRecords);
@@ -3322,10 +3323,11 @@ namespace RpSummaryPrintWorker
                 for (int i = 0; i < filteredPLine.Count; i++)
                 {
                     // When a barcode fills up its text is stored in QRBarcodes and a new one is
-                    // started. Only the text of the last barcode is returned.
+                    // started. The texts of all barcodes are returned one after the other.
                     if (maxPerBarcode > 0 && numInCurrentBarcode > maxPerBarcode)
                     {
                         QRBarcodes.Add(new Kodak.RetailPlatform.ReceiptPrinting.QRLineNode(_barcodeAttributes, allQRAppend.ToString()));
+                        earlierBarcodes.Append(allQRAppend.ToString());
                         numInCurrentBarcode = 1;
                         curBarcodeIx++;
                     }
@@ -3340,7 +3342,7 @@ namespace RpSummaryPrintWorker
                     allQRAppend.Append(ReplaceTokens(eachFormat, filteredPLine[i], misc));
                     numInCurrentBarcode++;
                 }
-                qrCodeData = allQRAppend.ToString();
+                qrCodeData = earlierBarcodes.ToString() + allQRAppend.ToString();
             }
 
             catch (Exception x)
@@ -3416,9 +3418,9 @@ namespace RpSummaryPrintWorker
             }
             System.IO.FileInfo fi = new System.IO.FileInfo(Path.Combine(_contentPath, fileBase));
             fi.IsReadOnly = false;
-            // File.Copy does not overwrite, so the target spec file must not already exist. The
-            // per-order index in portrait names keeps two summaries of one order apart.
-            System.IO.File.Copy(Path.Combine(_contentPath, fileBase), Path.Combine(_contentPath, newFile));
+            // A spec file left by an earlier summary of this order is overwritten. The per-order
+            // index in portrait names keeps two summaries of one order apart.
+            System.IO.File.Copy(Path.Combine(_contentPath, fileBase), Path.Combine(_contentPath, newFile), true);
 
             Kodak.RetailPlatform.Imaging.Common.CTS.CTSFile ctso;
 

@@ -100,6 +100,13 @@ namespace RpSummaryPrintWorker.Tests
                 Assert.Empty(site.Products(1001, "OrderSummary4"));
                 Assert.Equal(2, site.Products(1001, "OrderSummary5").Length);
             }
+            using (TestSite site = new TestSite())
+            {
+                // the same preference at both: the first one listed with products left is chosen
+                site.Change("ProductDestinationProperty", "propertyname = 'OrderSummaryPrintPreference'", "propertyvalue", "1");
+                Assert.True(site.Run(1001, "OrderSummary"));
+                Assert.Equal(2, site.Products(1001, "OrderSummary4").Length);
+            }
         }
 
         [Fact]

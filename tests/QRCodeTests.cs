@@ -55,14 +55,20 @@ namespace RpSummaryPrintWorker.Tests
                 Assert.Single(pages);
                 Assert.Empty(site.Products(1002, "OrderSummaryPortraitQR4"));
                 Assert.Equal("qrcode1002.bmp", QRImage(site, pages[0]));
-                string expected = "2500000001002 1002  "
-                    + "100046      0010000290" + "100146      0005000175" + "200001      0002000798" + "200046      0001000499";
+                string header = "2500000001002 1002  ";
+                string firstThree = "100046      0010000290" + "100146      0005000175" + "200001      0002000798";
+                string expected = header + firstThree + "200046      0001000499";
                 Assert.Equal(expected, Decode(site, "qrcode1002.bmp"));
                 Assert.Contains("BARCODE DATA STRING: " + expected, site.Log.ToString());
                 Assert.Equal("Scan this code at the register", site.Text(pages[0], "ScanCode"));
                 IRow[] inputs = site.Rows("ProductInput", "productid = " + pages[0].Id);
                 Assert.Equal(new object[] { "ProductImage1", "ProductImage2" }, System.Array.ConvertAll(inputs, i => i["Label"]));
                 Assert.True(File.Exists((string)site.Rows("Image", "imageid = " + inputs[0]["imageid"])[0]["filename"]));
+
+                // again, with at most 3 items per barcode: the code holds both barcodes
+                site.Set(@"KpkReceiptLineLayoutFile\BarcodeDataFormats\QRLineItems", "MaxItemsPerBarcode", "3");
+                Assert.True(site.Run(1002, "OrderSummary"));
+                Assert.Equal(header + firstThree + header + "200046      0001000499", Decode(site, "qrcode1002.bmp"));
             }
         }
 
