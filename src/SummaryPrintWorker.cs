@@ -678,12 +678,18 @@ namespace RpSummaryPrintWorker
                 if (MyReceiptPrinter.CreateReceipt(args))
                 {
                     MyReceiptPrinter.OnReceiptProgress += new ReceiptProgressEventHandler(MyReceiptPrinter_OnReceiptProgress);
-                    mReceiptDoneEvent.Reset();
-                    // PrintReceipt finishes asynchronously; the wait blocks until the progress
-                    // handler sees done or an error. With no such event the wait never ends.
-                    MyReceiptPrinter.PrintReceipt();
-                    mReceiptDoneEvent.WaitOne();
-                    MyReceiptPrinter.OnReceiptProgress -= new ReceiptProgressEventHandler(MyReceiptPrinter_OnReceiptProgress);
+                    try
+                    {
+                        mReceiptDoneEvent.Reset();
+                        // PrintReceipt finishes asynchronously; the wait blocks until the progress
+                        // handler sees done or an error. With no such event the wait never ends.
+                        MyReceiptPrinter.PrintReceipt();
+                        mReceiptDoneEvent.WaitOne();
+                    }
+                    finally
+                    {
+                        MyReceiptPrinter.OnReceiptProgress -= new ReceiptProgressEventHandler(MyReceiptPrinter_OnReceiptProgress);
+                    }
                     Log.LogDebug("DoThermalReceipt: receipt pages generated");
 
                     // Receipt pages are numbered from 1 and read until the first missing file.
@@ -715,8 +721,9 @@ namespace RpSummaryPrintWorker
                     Log.LogErr("DoThermalReceipt: CreateReceipt failed");
                 }
             }
-            catch
+            catch (Exception x)
             {
+                Log.LogErr("Exception caught in SummaryPrintWorker.DoThermalReceipt for order {0}: {1}", mOrderID, x.ToString());
             }
         }
 
@@ -2297,6 +2304,7 @@ namespace RpSummaryPrintWorker
                                         }
 
                                     }
+                                    chargeToCatColl.Dispose();
 
                                     if ( OrderIsNet2Retail )
                                     {
@@ -3114,7 +3122,7 @@ namespace RpSummaryPrintWorker
             int numProducts = _pricingCalc.GetNumLineItems(eLineType.LT_PRODUCT);
             if (numProducts < 1)
             {
-                return null;
+                return lineItems;
             }
 
             if (mOverridePricingEnabled)
@@ -3365,6 +3373,8 @@ namespace RpSummaryPrintWorker
                 transparentImage.Save(_contentPath + @"qrcode" + mOrderID + ".bmp");
             else
                 transparentImage.Save(_contentPath + @"qrcode.bmp");
+            transparentImage.Dispose();
+            img.Dispose();
         }
 
         private void CreateQRCode(string qrData)
@@ -3376,10 +3386,12 @@ namespace RpSummaryPrintWorker
             encoder.QRCodeErrorCorrect = QRCodeEncoder.ERROR_CORRECTION.M;
             encoder.QRCodeVersion = 0;
             encoder.QRCodeScale = 4;
+            System.Drawing.Image img = null;
+            System.Drawing.Graphics g = null;
             try
             {
-                System.Drawing.Image img = encoder.Encode(qrData);
-                System.Drawing.Graphics g = GetGraphics(bitmap, null);
+                img = encoder.Encode(qrData);
+                g = GetGraphics(bitmap, null);
                 ((System.Drawing.Bitmap)img).SetResolution(g.DpiX, g.DpiY);
                 int px = 0;
                 // Centers the code horizontally, with a minimum offset of 0 when the code is wider
@@ -3403,6 +3415,12 @@ namespace RpSummaryPrintWorker
             catch (Exception x)
             {
                 Log.LogErr("Exception occured rendering the QR code as a bitmap. e: {0}", x.ToString());
+            }
+            finally
+            {
+                if (img != null) img.Dispose();
+                if (g != null) g.Dispose();
+                bitmap.Dispose();
             }
         }
 
@@ -3526,12 +3544,14 @@ namespace RpSummaryPrintWorker
             IMXRESSELECTOPERATIONCTRLLib.IImxResSelectOperation resSelect = null;
             IMXCOMFILESINKCTRLLib.IImxComFileSink fileSink = null;
             string outputFilePath = null;
+            IRow order = null;
+            IRowCollectionBase productCollection = null;
 
             try
             {
                 BOFactory boFactory = new BOFactory();
-                IRow order = (IRow)boFactory.GetBO("Order", mOrderID);
-                IRowCollectionBase productCollection = (IRowCollectionBase)order.GetChild("ProductCollection");
+                order = (IRow)boFactory.GetBO("Order", mOrderID);
+                productCollection = (IRowCollectionBase)order.GetChild("ProductCollection");
 
                 object originalOrderIdObj = order["originalorderid"];
                 int originalOrderId = -1;
@@ -3631,6 +3651,8 @@ namespace RpSummaryPrintWorker
                 if (composite2 != null) ReleaseComObj(composite2);
                 if (resSelect != null) ReleaseComObj(resSelect);
                 if (fileSink != null) ReleaseComObj(fileSink);
+                if (productCollection != null) productCollection.Dispose();
+                if (order != null) order.Dispose();
             }
 
             Log.LogInfo("RenderProductThumbnail: exiting method");
