@@ -3410,7 +3410,6 @@ namespace RpSummaryPrintWorker
                 {
                     img.Save(_contentPath + @"qrcode" + mOrderID + ".bmp");
                 }
-                img.Dispose();
             }
             catch (Exception x)
             {
